@@ -1,5 +1,3 @@
-using CyleBex.Dispenser.Tuyum;
-
 namespace CyleBex.Dispenser;
 
 public interface IDispenserTransport

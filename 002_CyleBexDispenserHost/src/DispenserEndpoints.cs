@@ -1,4 +1,3 @@
-using CyleBex.Dispenser.Core;
 
 namespace CyleBex.Dispenser.Host;
 
@@ -100,8 +99,8 @@ public static class DispenserEndpoints
 
             return ToHttp(await Finish(service.CaptureAsync(
                 cancellationToken: cancellationToken,
-                validRooms: requested.Count == 0 ? null : requested,
-                guestName: body?.Guest,
+                expectedRooms: requested.Count == 0 ? null : requested,
+                expectedGuest: body?.Guest,
                 hold: body?.Hold ?? false), audit));
         });
 

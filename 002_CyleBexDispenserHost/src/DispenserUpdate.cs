@@ -412,6 +412,7 @@ internal static class DispenserUpdate
         try
         {
             using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(2) };
+            http.DefaultRequestHeaders.Authorization = new("Bearer", TokenStore.Load().Value);
             _ = http.PostAsync("http://127.0.0.1:5088/api/shutdown", null).GetAwaiter().GetResult();
         }
         catch

@@ -1,6 +1,5 @@
 using System.IO;
 using System.Threading;
-using CyleBex.Dispenser.Updates;
 
 namespace CyleBex.Dispenser.Host;
 

@@ -1,6 +1,5 @@
 using System.IO;
 using System.Text.Json;
-using CyleBex.Dispenser.Runtime;
 using LocalEnvironment = System.Environment;
 
 namespace CyleBex.Dispenser.Host;
