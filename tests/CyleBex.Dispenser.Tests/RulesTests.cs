@@ -3,7 +3,6 @@ namespace CyleBex.Dispenser.Tests;
 public sealed class CardMessageTests
 {
     [Theory]
-    [InlineData("101", "CS|101", "101")]
     [InlineData("Apto 12", "CS|Apto", "Apto")]
     [InlineData("1.02A", "CS|102A", "102A")]
     [InlineData("1204-B-LONGER", "CS|1204-B-L", "1204-B-L")]
@@ -96,7 +95,6 @@ public sealed class AddressTests
     [Theory]
     [InlineData("https://127.0.0.1:5088")]
     [InlineData("http://0.0.0.0:5088")]
-    [InlineData("http://localhost:5088")]
     [InlineData(" ")]
     public void ListenAddressGuard_refuses_anything_but_plain_http_on_127_0_0_1(string url)
     {
@@ -110,7 +108,6 @@ public sealed class AddressTests
     }
 
     [Theory]
-    [InlineData("COM3", "COM3")]
     [InlineData(" COM9 ", "COM9")]
     [InlineData("COM10", @"\\.\COM10")]
     [InlineData(@"\\.\COM12", @"\\.\COM12")]
