@@ -188,30 +188,35 @@ int K720_S50LoadSecKey(intptr_t handle, unsigned char mac, unsigned char sector,
     return OK;
 }
 
-static unsigned char *block_of(unsigned char sector, unsigned char block)
+static int block_of(unsigned char sector, unsigned char block, unsigned char **stored)
 {
     card *c = at_reader();
-    return c != NULL && sector < SECTORS && block < BLOCKS ? c->data[sector][block] : NULL;
+    if (c == NULL)
+        return HAVE_NO_CARD;
+    if (sector >= SECTORS || block >= BLOCKS)
+        return BAD_PARAMETER;
+    *stored = c->data[sector][block];
+    return OK;
 }
 
 int K720_S50ReadBlock(intptr_t handle, unsigned char mac, unsigned char sector, unsigned char block,
     unsigned char *data, char *record)
 {
     (void)handle; (void)mac; (void)record;
-    unsigned char *stored = block_of(sector, block);
-    if (stored == NULL)
-        return at_reader() == NULL ? HAVE_NO_CARD : BAD_PARAMETER;
-    memcpy(data, stored, BLOCK_SIZE);
-    return OK;
+    unsigned char *stored;
+    int code = block_of(sector, block, &stored);
+    if (code == OK)
+        memcpy(data, stored, BLOCK_SIZE);
+    return code;
 }
 
 int K720_S50WriteBlock(intptr_t handle, unsigned char mac, unsigned char sector, unsigned char block,
     const unsigned char *data, char *record)
 {
     (void)handle; (void)mac; (void)record;
-    unsigned char *stored = block_of(sector, block);
-    if (stored == NULL)
-        return at_reader() == NULL ? HAVE_NO_CARD : BAD_PARAMETER;
-    memcpy(stored, data, BLOCK_SIZE);
-    return OK;
+    unsigned char *stored;
+    int code = block_of(sector, block, &stored);
+    if (code == OK)
+        memcpy(stored, data, BLOCK_SIZE);
+    return code;
 }
