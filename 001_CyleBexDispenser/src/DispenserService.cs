@@ -140,11 +140,10 @@ public sealed class DispenserService
             var result = EmitirUmCartao(room, guest, out var discarded);
             if (result.Ok)
                 return result;
-            // A failure that left the card out of the trash is final. It returns the earlier
-            // Defective result if there was one, so the caller sees why the retries began, not
-            // only the last state.
+            // A failure that left the card out of the trash is final, and its own result is
+            // returned, so a card stuck in the channel is not hidden behind an earlier Defective.
             if (!discarded)
-                return last ?? result;
+                return result;
             last = result;
         }
         return new OperationResult
@@ -627,8 +626,8 @@ public sealed class DispenserService
         var written = false;
         try
         {
-            WriteMessageBlocks(CardMessage.Payload());
             written = true;
+            WriteMessageBlocks(CardMessage.Payload());
             var after = ReadMessageBlocks();
             readBack = CardMessage.ReadText(after);
             if (!SameBlocks(after, CardMessage.Payload()))
@@ -636,8 +635,9 @@ public sealed class DispenserService
         }
         catch (DispenserReadException exception)
         {
-            // If the write itself threw, the card still holds its original blocks, so nothing
-            // needs restoring and it counts as restored.
+            // A write that throws midway has already overwritten the earlier blocks, so once the
+            // write has begun the original is written back and checked before the card counts as
+            // restored.
             var restored = !written || TryRestore(original);
             // A restored card goes back to the magazine. One that could not be restored stays at
             // the reader, so the backup and the card can still be matched.
@@ -1048,7 +1048,7 @@ public sealed class DispenserService
         {
             var restored = TryRestore(original);
             ParkOrReturn(restored);
-            return PreparedCard.Fail(exception.Message);
+            return PreparedCard.Fail(exception.Message) with { Restored = restored };
         }
 
         return new PreparedCard(uid, original, null, false);

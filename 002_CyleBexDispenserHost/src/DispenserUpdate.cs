@@ -10,13 +10,15 @@ namespace CyleBex.Dispenser.Host;
 
 internal static class DispenserUpdate
 {
-    /// <summary>Manifestos publicados no site, em ordem: www → totem → loopback (dev).</summary>
+    /// <summary>Manifestos publicados no site, em ordem: www → totem → loopback (dev, só no build Debug).</summary>
     public static readonly string[] ManifestosDoSite =
     [
         "https://www.vendor.example/downloads/CyleBex.Dispenser.version.json",
         "https://totem.vendor.example/downloads/CyleBex.Dispenser.version.json",
+#if DEBUG
         "http://127.0.0.1/cylebex/downloads/CyleBex.Dispenser.version.json",
         "http://localhost/cylebex/downloads/CyleBex.Dispenser.version.json",
+#endif
     ];
 
     public sealed class Manifesto
@@ -123,6 +125,10 @@ internal static class DispenserUpdate
                 return true;
             }
             catch (IOException)
+            {
+                System.Threading.Thread.Sleep(250);
+            }
+            catch (UnauthorizedAccessException)
             {
                 System.Threading.Thread.Sleep(250);
             }
@@ -425,7 +431,7 @@ internal static class DispenserUpdate
             try
             {
                 using var p = Process.GetProcessById(pid);
-                if (!p.HasExited)
+                if (!p.HasExited && p.ProcessName == "CyleBex.Dispenser")
                 {
                     p.Kill(entireProcessTree: true);
                 }
@@ -522,6 +528,8 @@ internal static class DispenserUpdate
             }
             else
             {
+                IniciarWatchdog();
+                IniciarWorker();
                 MessageBox(
                     IntPtr.Zero,
                     "A atualização foi baixada. Ela entra assim que este programa fechar.",
@@ -599,7 +607,7 @@ internal static class DispenserUpdate
                 await dados.CopyToAsync(file, cancellationToken);
             }
 
-            if (!string.IsNullOrWhiteSpace(melhor.Sha256) && !HashConfere(destinoTmp, melhor.Sha256))
+            if (string.IsNullOrWhiteSpace(melhor.Sha256) || !HashConfere(destinoTmp, melhor.Sha256))
             {
                 System.IO.File.Delete(destinoTmp);
                 return false;

@@ -3,15 +3,17 @@ namespace CyleBex.Dispenser.Tests;
 /// <summary>Branches of DispenserService that the K720 stand-in never takes.</summary>
 public sealed class DispenserServiceTests
 {
-    /// <summary>A dispenser with one card slot whose cards can be made unreadable.</summary>
-    private sealed class Transport : IDispenserTransport
+    /// <summary>A dispenser with one card slot whose cards can be made unreadable, unwritable or stuck.</summary>
+    private sealed class Transport : IDispenserTransport, ICardBackup
     {
-        private readonly Dictionary<byte, byte[]> _blocks = new();
+        public readonly Dictionary<byte, byte[]> Blocks = new();
 
         public byte Channel = (byte)'3';
         public bool Unreadable;
         public readonly List<byte> Moves = new();
         public int Writes;
+        public int FailingWrite;
+        public int Discards = int.MaxValue;
 
         public bool IsOpen => true;
         public string? Port => "COM3";
@@ -27,6 +29,8 @@ public sealed class DispenserServiceTests
         public int Move(byte command)
         {
             Moves.Add(command);
+            if (command == CardMoves.ToReject && --Discards < 0)
+                return 1;
             Channel = command switch { CardMoves.ToReader => (byte)'2', CardMoves.ToMouth => (byte)'4', _ => (byte)'3' };
             return 0;
         }
@@ -38,13 +42,16 @@ public sealed class DispenserServiceTests
         public int Reset() => 0;
 
         public byte[] ReadDataBlock(byte sector, byte block) =>
-            Unreadable ? throw new DispenserReadException(-201, "ilegível") : _blocks.GetValueOrDefault(block, new byte[16]);
+            Unreadable ? throw new DispenserReadException(-201, "ilegível") : Blocks.GetValueOrDefault(block, new byte[16]);
 
         public void WriteDataBlock(byte sector, byte block, byte[] data)
         {
-            Writes++;
-            _blocks[block] = data.ToArray();
+            if (++Writes == FailingWrite)
+                throw new DispenserReadException(-201, "falha na gravação");
+            Blocks[block] = data.ToArray();
         }
+
+        public void SaveOriginal(string uid, byte sector, IReadOnlyList<SavedBlock> blocks) { }
     }
 
     [Fact]
@@ -56,6 +63,16 @@ public sealed class DispenserServiceTests
 
         Assert.Equal("Defective", result.Code);
         Assert.Equal(new byte[] { 0x30, 0x33, 0x30, 0x33, 0x30, 0x33 }, transport.Moves);
+    }
+
+    [Fact]
+    public async Task Dispense_reports_a_defective_card_that_stays_in_the_channel()
+    {
+        var transport = new Transport { Unreadable = true, Discards = 1 };
+
+        var result = await new DispenserService(transport).DispenseAsync("101", CancellationToken.None);
+
+        Assert.Equal("NeedsAttendant", result.Code);
     }
 
     [Fact]
@@ -91,6 +108,19 @@ public sealed class DispenserServiceTests
 
         Assert.Equal("BackupFailed", result.Code);
         Assert.Equal(0, transport.Writes);
+        Assert.Equal(new byte[] { 0x30, 0x34 }, transport.Moves);
+    }
+
+    [Fact]
+    public async Task Test_message_restores_a_card_whose_write_fails_midway()
+    {
+        var transport = new Transport { FailingWrite = 2 };
+
+        var result = await new DispenserService(transport, transport).TestMessageAsync(CancellationToken.None);
+
+        Assert.False(result.Ok);
+        Assert.True(result.Restored);
+        Assert.All(transport.Blocks.Values, block => Assert.Equal(new byte[16], block));
         Assert.Equal(new byte[] { 0x30, 0x34 }, transport.Moves);
     }
 }
