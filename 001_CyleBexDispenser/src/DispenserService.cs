@@ -623,10 +623,8 @@ public sealed class DispenserService
         }
 
         string? readBack = null;
-        var written = false;
         try
         {
-            written = true;
             WriteMessageBlocks(CardMessage.Payload());
             var after = ReadMessageBlocks();
             readBack = CardMessage.ReadText(after);
@@ -635,10 +633,9 @@ public sealed class DispenserService
         }
         catch (DispenserReadException exception)
         {
-            // A write that throws midway has already overwritten the earlier blocks, so once the
-            // write has begun the original is written back and checked before the card counts as
-            // restored.
-            var restored = !written || TryRestore(original);
+            // A write that throws midway has already overwritten the earlier blocks, so the original
+            // is always written back and checked before the card counts as restored.
+            var restored = TryRestore(original);
             // A restored card goes back to the magazine. One that could not be restored stays at
             // the reader, so the backup and the card can still be matched.
             ParkOrReturn(restored);

@@ -1,4 +1,3 @@
-
 namespace CyleBex.Dispenser.Host;
 
 /// <summary>
