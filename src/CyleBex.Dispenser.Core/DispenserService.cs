@@ -7,7 +7,7 @@ namespace CyleBex.Dispenser;
 
 public sealed class DispenserService
 {
-    private const string TestMessage = "Bem vindo ao Hotel Teste CyleBex";
+    private const string TestMessage = CardMessage.Text;
 
     private readonly IDispenserTransport _transport;
     private readonly ICardBackup? _backup;   // sem backup, gravar é recusado
@@ -51,10 +51,10 @@ public sealed class DispenserService
         RunAsync("read", null, cancellationToken, Read);
 
     public Task<OperationResult> EjectAsync(CancellationToken cancellationToken) =>
-        RunAsync("eject", null, cancellationToken, () => MovePresentCard("eject", 0x31));
+        RunAsync("eject", null, cancellationToken, () => MovePresentCard("eject", CardMoves.ToMouth));
 
     public Task<OperationResult> ReturnAsync(CancellationToken cancellationToken) =>
-        RunAsync("return", null, cancellationToken, () => MovePresentCard("return", 0x34));
+        RunAsync("return", null, cancellationToken, () => MovePresentCard("return", CardMoves.ToMagazine));
 
     // Recolhe o cartão que o hóspede devolve na máquina: confere o quarto e a
     // estadia gravados nele e devolve na saída, com a chave intacta, cartões
@@ -76,7 +76,7 @@ public sealed class DispenserService
             () => CommitHeld(TimeSpan.FromMilliseconds(400)));
 
     public Task<OperationResult> RejectAsync(CancellationToken cancellationToken) =>
-        RunAsync("reject", null, cancellationToken, () => MovePresentCard("reject", 0x33));
+        RunAsync("reject", null, cancellationToken, () => MovePresentCard("reject", CardMoves.ToReject));
 
     public Task<OperationResult> ResetAsync(CancellationToken cancellationToken) =>
         RunAsync("reset", null, cancellationToken, Reset);
@@ -171,7 +171,7 @@ public sealed class DispenserService
         // atendimento presencial.
         if (query.Jammed)
         {
-            _transport.Move(0x33);
+            _transport.Move(CardMoves.ToReject);
             query = _transport.Query();
             if (!query.Ok || query.Jammed)
                 return OperationResult.Fail("dispense", "NeedsAttendant",
@@ -194,15 +194,15 @@ public sealed class DispenserService
                 return OperationResult.Fail("dispense", "CardBoxEmpty", "Magazine vazio", ReadSnapshot(), room);
 
             // Move 0x30 leva o cartão do magazine à posição de leitura.
-            var move = _transport.Move(0x30);
+            var move = _transport.Move(CardMoves.ToReader);
             var pos = _transport.Query();
             if (move != 0 || !pos.Ok || !pos.AtReader)
             {
                 RecoverToMagazineIfCardPresent();
                 // If the move reported an error, its code is used. Otherwise a failed query
                 // supplies its own code. A good query that simply shows no card at the reader maps
-                // to 165.
-                var code = move != 0 ? move : (pos.Ok ? 165 : pos.Code);
+                // to MoveCardTimeout.
+                var code = move != 0 ? move : (pos.Ok ? DispenserCodes.MoveCardTimeout : pos.Code);
                 var message = move != 0 || !pos.Ok
                     ? DispenserCodes.Message(code)
                     : "Cartão não chegou na posição de leitura";
@@ -236,7 +236,7 @@ public sealed class DispenserService
                 // room is the one requested after sanitising, so a payload that round-trips but
                 // parses to a different room is also discarded.
                 if (lido != CardMessage.SanitizeRoom(room))
-                    throw new DispenserReadException(-201, "O quarto lido no cartão não é o quarto gravado");
+                    throw new DispenserReadException(DispenserCodes.BadParameter, "O quarto lido no cartão não é o quarto gravado");
             }
             catch (DispenserReadException)
             {
@@ -245,7 +245,7 @@ public sealed class DispenserService
             }
         }
 
-        var expel = _transport.Move(0x31);
+        var expel = _transport.Move(CardMoves.ToMouth);
         var status = ReadSnapshot();
         if (expel != 0)
             return OperationResult.Fail("dispense", DispenserCodes.Name(expel),
@@ -261,7 +261,7 @@ public sealed class DispenserService
     // pode tentar outro.
     private OperationResult CartaoDefeituosoNaGravacao(string room, string mensagem, out bool tentarOutro)
     {
-        var discard = _transport.Move(0x33);
+        var discard = _transport.Move(CardMoves.ToReject);
         // Retrying is allowed only when the discard move reports 0. A card that stays in the
         // channel would block the next draw from the magazine.
         tentarOutro = discard == 0;
@@ -289,7 +289,7 @@ public sealed class DispenserService
         // treated as defective and sent to the trash.
         if (startQuery.Jammed || (!startQuery.ChannelEmpty && !startQuery.AtReader && !startQuery.AtMouth))
         {
-            _transport.Move(0x30);
+            _transport.Move(CardMoves.ToReader);
             startQuery = _transport.Query();
             if (!startQuery.Ok || !startQuery.AtReader)
                 return DescartarComDefeito("", null, null);
@@ -314,7 +314,7 @@ public sealed class DispenserService
                 // Cartão colocado na boca manualmente: 0x30 o leva ao leitor.
                 if (startQuery.AtMouth)
                 {
-                    var draw = _transport.Move(0x30);
+                    var draw = _transport.Move(CardMoves.ToReader);
                     var pos = _transport.Query();
                     if (draw != 0 || !pos.Ok || !pos.AtReader)
                         return OperationResult.Fail("capture", "NeedsAttendant",
@@ -438,7 +438,7 @@ public sealed class DispenserService
             // after erasing counts as a failed erase, and the card goes to the trash instead of
             // the magazine.
             if (CardMessage.RoomOf(CardMessage.ReadText(ReadMessageBlocks())) is not null)
-                throw new DispenserReadException(-201, "A leitura ainda contém a chave");
+                throw new DispenserReadException(DispenserCodes.BadParameter, "A leitura ainda contém a chave");
         }
         catch (DispenserReadException)
         {
@@ -448,7 +448,7 @@ public sealed class DispenserService
 
         // At this point the key is already erased. A failed store is reported with Ok false, but
         // the previous text is kept in Written so the key can be rebuilt.
-        var eject = _transport.Move(0x34);
+        var eject = _transport.Move(CardMoves.ToMagazine);
         var status = ReadSnapshot();
         if (eject != 0)
             return new OperationResult
@@ -466,7 +466,7 @@ public sealed class DispenserService
 
     private OperationResult DescartarComDefeito(string? uid, string? previous, string? room)
     {
-        var reject = _transport.Move(0x33);
+        var reject = _transport.Move(CardMoves.ToReject);
         var status = ReadSnapshot();
         var ok = reject == 0;
         return new OperationResult
@@ -483,7 +483,7 @@ public sealed class DispenserService
     private OperationResult DevolverSemApagar(string? uid, string? previous, string? room,
         string code, string devolvido, string retido)
     {
-        var move = _transport.Move(0x31);
+        var move = _transport.Move(CardMoves.ToMouth);
         var status = ReadSnapshot();
         return new OperationResult
         {
@@ -527,7 +527,7 @@ public sealed class DispenserService
     /// <summary>
     /// The code pattern is inclusive at both ends. -107, -105 and -103 all count as transient.
     /// </summary>
-    private static bool IsTransientRead(int code) => code is >= -107 and <= -103;
+    private static bool IsTransientRead(int code) => code is >= DispenserCodes.PacketTimeout and <= DispenserCodes.BadCommRead;
 
     private OperationResult Read()
     {
@@ -549,7 +549,7 @@ public sealed class DispenserService
         {
             // A read failure in a plain read sends the card to the exit rather than leaving it at
             // the reader.
-            var eject = _transport.Move(0x31);
+            var eject = _transport.Move(CardMoves.ToMouth);
             return OperationResult.Fail("read", eject == 0 ? "Unreadable" : "NeedsAttendant",
                 eject == 0 ? "Não foi possível ler este cartão. Ele voltou para a saída."
                     : "Não foi possível ler este cartão e ele não voltou para a saída. Chame o atendimento presencial.",
@@ -581,7 +581,7 @@ public sealed class DispenserService
         if (ready is not null)
             return CardMessageResult.Fail(ready.Code ?? "Rejected", ready.Error ?? "Dispensadora indisponível");
 
-        var move = _transport.Move(0x30);
+        var move = _transport.Move(CardMoves.ToReader);
         var pos = _transport.Query();
         if (move != 0 || !pos.Ok || !pos.AtReader)
         {
@@ -629,7 +629,7 @@ public sealed class DispenserService
             var after = ReadMessageBlocks();
             readBack = CardMessage.ReadText(after);
             if (!SameBlocks(after, CardMessage.Payload()))
-                throw new DispenserReadException(-201, "A leitura não confere com a mensagem gravada");
+                throw new DispenserReadException(DispenserCodes.BadParameter, "A leitura não confere com a mensagem gravada");
         }
         catch (DispenserReadException exception)
         {
@@ -654,7 +654,7 @@ public sealed class DispenserService
                 uid, originalHex) with { Written = TestMessage, ReadBack = readBack };
 
         // The card goes back to the magazine only after a verified restore.
-        var eject = _transport.Move(0x34);
+        var eject = _transport.Move(CardMoves.ToMagazine);
         if (eject != 0)
             return CardMessageResult.Fail(DispenserCodes.Name(eject),
                 "O bloco original voltou, mas o cartão não retornou ao magazine.", uid, originalHex) with
@@ -664,7 +664,7 @@ public sealed class DispenserService
 
         return new CardMessageResult
         {
-            Ok = true, Uid = uid, Sector = 1, Block = CardMessage.DataBlocks[0], Written = TestMessage,
+            Ok = true, Uid = uid, Sector = CardMessage.Sector, Block = CardMessage.DataBlocks[0], Written = TestMessage,
             ReadBack = readBack, OriginalHex = originalHex, RestoredHex = originalHex, Restored = true
         };
     }
@@ -688,7 +688,7 @@ public sealed class DispenserService
     {
         var blocks = new byte[CardMessage.DataBlocks.Length][];
         for (var i = 0; i < blocks.Length; i++)
-            blocks[i] = _transport.ReadDataBlock(1, CardMessage.DataBlocks[i]);
+            blocks[i] = _transport.ReadDataBlock(CardMessage.Sector, CardMessage.DataBlocks[i]);
 
         return blocks;
     }
@@ -696,7 +696,7 @@ public sealed class DispenserService
     private void WriteMessageBlocks(byte[][] blocks)
     {
         for (var i = 0; i < blocks.Length; i++)
-            _transport.WriteDataBlock(1, CardMessage.DataBlocks[i], blocks[i]);
+            _transport.WriteDataBlock(CardMessage.Sector, CardMessage.DataBlocks[i], blocks[i]);
     }
 
     // Grava e relê em até 4 tentativas, com 200 ms entre elas; só erros de
@@ -714,7 +714,7 @@ public sealed class DispenserService
                 _transport.ReadUid();
                 if (SameBlocks(ReadMessageBlocks(), payload))
                     return;
-                lastError = new DispenserReadException(-201, erro);
+                lastError = new DispenserReadException(DispenserCodes.BadParameter, erro);
             }
             catch (DispenserReadException exception)
             {
@@ -722,7 +722,7 @@ public sealed class DispenserService
                 // Only transient read codes (-107 to -103) and the mismatch code -201 are retried.
                 // Any other failure is rethrown at once. On the fourth attempt every failure is
                 // rethrown.
-                if (attempt == 4 || (!IsTransientRead(exception.Code) && exception.Code != -201))
+                if (attempt == 4 || (!IsTransientRead(exception.Code) && exception.Code != DispenserCodes.BadParameter))
                     throw;
             }
 
@@ -731,7 +731,7 @@ public sealed class DispenserService
 
         // The loop always returns or throws inside it. This line exists only to satisfy the
         // compiler, and it keeps the caller's message if no error was recorded.
-        throw lastError ?? new DispenserReadException(-201, erro);
+        throw lastError ?? new DispenserReadException(DispenserCodes.BadParameter, erro);
     }
 
     private static bool SameBlocks(byte[][] left, byte[][] right)
@@ -762,7 +762,7 @@ public sealed class DispenserService
             var saved = new SavedBlock[original.Length];
             for (var i = 0; i < original.Length; i++)
                 saved[i] = new SavedBlock(CardMessage.DataBlocks[i], original[i]);
-            _backup.SaveOriginal(uid, 1, saved);
+            _backup.SaveOriginal(uid, CardMessage.Sector, saved);
             return true;
         }
         catch (Exception)
@@ -851,7 +851,7 @@ public sealed class DispenserService
         if (!query.Ok || !query.CardInChannel)
             return false;
 
-        return _transport.Move(0x34) == 0;
+        return _transport.Move(CardMoves.ToMagazine) == 0;
     }
 
     private MachineSnapshot ReadSnapshot()
@@ -915,7 +915,7 @@ public sealed class DispenserService
         _film.Set("eject", "Expelindo o cartão", "Mensagem gravada: " + TestMessage, uid, TestMessage);
         // If the card does not leave, the test message is removed by restoring the original before
         // the card goes back to the magazine.
-        if (_transport.Move(0x31) != 0)
+        if (_transport.Move(CardMoves.ToMouth) != 0)
         {
             var restored = TryRestore(original);
             ParkOrReturn(restored);
@@ -980,7 +980,7 @@ public sealed class DispenserService
         }
 
         _film.Set("store", "Guardando o cartão no magazine", null, uid, text);
-        if (_transport.Move(0x34) != 0)
+        if (_transport.Move(CardMoves.ToMagazine) != 0)
         {
             _film.Fail("Cartão restaurado, mas não entrou no magazine",
                 "O bloco original voltou. O cartão ainda está no canal.", true);
@@ -996,7 +996,7 @@ public sealed class DispenserService
         if (ready is not null)
             return PreparedCard.Fail(ready.Error ?? "Dispensadora indisponível");
 
-        var move = _transport.Move(0x30);
+        var move = _transport.Move(CardMoves.ToReader);
         var pos = _transport.Query();
         if (move != 0 || !pos.Ok || !pos.AtReader)
         {
@@ -1039,7 +1039,7 @@ public sealed class DispenserService
             // The filming write is checked only once, with no retry. Any mismatch restores the
             // original and stops.
             if (!SameBlocks(ReadMessageBlocks(), payload))
-                throw new DispenserReadException(-201, "A leitura não confere com a mensagem gravada");
+                throw new DispenserReadException(DispenserCodes.BadParameter, "A leitura não confere com a mensagem gravada");
         }
         catch (DispenserReadException exception)
         {

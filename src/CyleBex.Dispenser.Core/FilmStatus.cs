@@ -43,7 +43,7 @@ public sealed class FilmSession
             if (_running) return false;
             _running = true; _phase = "running"; _step = "writing";
             _title = "Gravando a mensagem no cartão";
-            _detail = "Bem vindo ao Hotel Teste CyleBex";
+            _detail = CardMessage.Text;
             _uid = null; _readBack = null; _restored = false; _error = null;
             return true;
         }

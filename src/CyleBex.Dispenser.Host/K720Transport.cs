@@ -113,7 +113,7 @@ public sealed class K720Transport : IDispenserTransport, IDisposable
             if (!IsOpen)
             {
                 // -101 is the code used throughout for "not open"; the other fields are zero.
-                return new QueryResult(-101, 0, 0, 0, 0);
+                return new QueryResult(DispenserCodes.BadCommOpen, 0, 0, 0, 0);
             }
 
             Pace();
@@ -133,14 +133,14 @@ public sealed class K720Transport : IDispenserTransport, IDisposable
         // port or the lock.
         if (command is not ("FC8" or "BF" or "BG"))
         {
-            return -201;
+            return DispenserCodes.BadParameter;
         }
 
         lock (_callGate)
         {
             if (!IsOpen || Address is null)
             {
-                return -101;
+                return DispenserCodes.BadCommOpen;
             }
 
             Pace();
@@ -157,7 +157,7 @@ public sealed class K720Transport : IDispenserTransport, IDisposable
         {
             if (!IsOpen)
             {
-                return -101;
+                return DispenserCodes.BadCommOpen;
             }
 
             Pace();
@@ -173,7 +173,7 @@ public sealed class K720Transport : IDispenserTransport, IDisposable
         {
             if (!IsOpen || Address is null)
             {
-                throw new DispenserReadException(-101, "Dispensadora indisponível");
+                throw new DispenserReadException(DispenserCodes.BadCommOpen, "Dispensadora indisponível");
             }
 
             var record = new StringBuilder(4096);
@@ -231,7 +231,7 @@ public sealed class K720Transport : IDispenserTransport, IDisposable
         // access.
         if (data == null || data.Length != 16)
         {
-            throw new DispenserReadException(-201, "O bloco precisa ter 16 bytes");
+            throw new DispenserReadException(DispenserCodes.BadParameter, "O bloco precisa ter 16 bytes");
         }
 
         AccessDataBlock(sector, block, (mac, record) =>
@@ -254,7 +254,7 @@ public sealed class K720Transport : IDispenserTransport, IDisposable
         {
             if (!IsOpen || Address is null)
             {
-                return -101;
+                return DispenserCodes.BadCommOpen;
             }
 
             Pace();
@@ -282,7 +282,7 @@ public sealed class K720Transport : IDispenserTransport, IDisposable
         {
             if (!IsOpen || Address is null)
             {
-                throw new DispenserReadException(-101, "Dispensadora indisponível");
+                throw new DispenserReadException(DispenserCodes.BadCommOpen, "Dispensadora indisponível");
             }
 
             // Only sectors 1 to 15 and blocks 0 to 2 are allowed: sector 0 and block 3 of each
@@ -290,7 +290,7 @@ public sealed class K720Transport : IDispenserTransport, IDisposable
             if (sector < 1 || sector > 15 || block > 2)
             {
                 throw new DispenserReadException(
-                    -201,
+                    DispenserCodes.BadParameter,
                     "Bloco protegido: setor 0 e a trilha de chaves não são gravados");
             }
 
@@ -311,7 +311,7 @@ public sealed class K720Transport : IDispenserTransport, IDisposable
             byte[] blankKeyBytes = [0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF];
             // Holds the last key load result; if both key types fail, that code goes into the
             // exception.
-            var loaded = -201;
+            var loaded = DispenserCodes.BadParameter;
             foreach (var keyType in keys)
             {
                 record.Clear();
