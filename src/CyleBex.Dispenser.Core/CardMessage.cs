@@ -29,10 +29,10 @@ public sealed record CardMessageResult
     public bool Ok { get; init; }
     public string? Uid { get; init; }
 
-    /// <summary>The sector the message lives in — always one of ours (6.3.2.1.2.d.2.i.4).</summary>
+    /// <summary>The sector the message lives in — always one of ours.</summary>
     public int Sector { get; init; }
 
-    /// <summary>The data block the message was read from and written to (6.3.2.1.2.d.2.i.7).</summary>
+    /// <summary>The data block the message was read from and written to.</summary>
     public int Block { get; init; }
 
     public string? Written { get; init; }
@@ -48,15 +48,15 @@ public sealed record CardMessageResult
 }
 
 /// <summary>
-/// What the card carries (6.3.2.1.4.a). It is a key, not a note: it identifies the guest to
-/// hotel management, which reads the room back when the guest later names it at the desk
-/// (6.3.2.28). Hand-held readers get the room and guest name out of the same text.
+/// What the card carries. It is a key, not a note: it identifies the guest to
+/// hotel management, which reads the room back when the guest later names it at the desk.
+/// Hand-held readers get the room and guest name out of the same text.
 /// </summary>
 public static class CardMessage
 {
     public const byte Sector = 1;
 
-    /// <summary>The sector's data blocks, in order (6.3.2.1.2.d.2.i.7).</summary>
+    /// <summary>The sector's data blocks, in order.</summary>
     public static readonly byte[] DataBlocks = { 0, 1, 2 };
 
     public const string Text = "Bem vindo ao Hotel Teste CyleBex";

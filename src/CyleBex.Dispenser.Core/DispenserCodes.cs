@@ -2,7 +2,7 @@ namespace CyleBex.Dispenser;
 
 /// <summary>
 /// A K 750 status code. Zero is OK; negative is a communication error; the rest are
-/// positive device statuses (6.3.2.21.4.a.1.iv).
+/// positive device statuses.
 /// </summary>
 public static class DispenserCodes
 {
