@@ -118,12 +118,12 @@ public sealed class K720Transport : IDispenserTransport, IDisposable
 
             Pace();
             var code = K720Native.K720_CheckCardPosition(
-                out var status,
-                out var mac,
-                out var mouth,
-                out var exit);
+                out var device,
+                out var channel,
+                out var magazine,
+                out var reject);
 
-            return new QueryResult(code, status, mac, mouth, exit);
+            return new QueryResult(code, device, channel, magazine, reject);
         }
     }
 

@@ -30,7 +30,7 @@ internal static class K720Native
     public static extern int K720_GetVersion(IntPtr handle, byte mac, byte[] version, StringBuilder record);
 
     [DllImport(Library)]
-    public static extern int K720_CheckCardPosition(out byte status, out byte mac, out byte mouth, out byte exit);
+    public static extern int K720_CheckCardPosition(out byte device, out byte channel, out byte magazine, out byte reject);
 
     [DllImport(Library)]
     public static extern int K720_SendCmd(IntPtr handle, byte mac, string command, int length, StringBuilder record);
