@@ -1,5 +1,3 @@
-#nullable enable
-
 namespace CyleBex.Dispenser.Host;
 
 using System;
@@ -37,7 +35,7 @@ public sealed class AuditLog
         // Tab-separated; the room is sanitized so a tab or newline in it cannot split or forge a
         // log line.
         var line = string.Join(
-            '\x09',
+            '\t',
             DateTimeOffset.Now.ToString("O"),
             result.Operation,
             $"room={room}",

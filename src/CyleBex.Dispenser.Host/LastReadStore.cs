@@ -1,6 +1,5 @@
 using System.IO;
 using System.Text.Json;
-using LocalEnvironment = System.Environment;
 
 namespace CyleBex.Dispenser.Host;
 
@@ -20,7 +19,7 @@ public sealed class LastReadStore : ILastRead
     public LastReadStore()
     {
         var directory = Path.Combine(
-            LocalEnvironment.GetFolderPath(LocalEnvironment.SpecialFolder.CommonApplicationData),
+            Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
             "CyleBex",
             "Dispenser");
         // Created up front so Save never fails for a missing folder.
